@@ -422,10 +422,13 @@ namespace FreeUpgradeEveryRound
                 return;
             }
 
-            // In singleplayer there is no RPC, so the value is written locally.
+            // In singleplayer there is no RPC, so the value is written locally, and the menus close
+            // at 0 as FUE_UpdateFreeSlots closes them.
             if (!SemiFunc.IsMultiplayer())
             {
                 FreeUpgradeEveryRound.FreeSlotsDict[steamID] = freeSlots;
+                if (freeSlots <= 0 && MenuManager.instance != null)
+                    MenuManager.instance.PageCloseAll();
                 return;
             }
 

@@ -54,4 +54,99 @@ public class JobTests
         int health = Enumerable.Range(0, 2000).Count(_ => DraftGenerator.GenerateDraft()[0] == "Health");
         Assert.InRange(health, 1, 80);
     }
+
+    [Fact]
+    public void RoundGrant_GivesEachCompletedLevelOnce()
+    {
+        string me = Game.New();
+        Game.Run("level Lobby", "level Lobby");
+        Assert.Equal(0, Game.Slots(me));
+        Assert.Empty(REPOPopupPage.OpenPages);
+
+        Game.Run("level Manor");
+        Assert.Equal(2, RunManager.instance.levelsCompleted);
+        Assert.Equal(2, Game.Slots(me));
+        Assert.Equal(5, Game.Screen().Length);
+
+        RunManager.instance.LevelStart();
+        Assert.Equal(2, Game.Slots(me));
+    }
+
+    [Fact]
+    public void Picker_ShowsSlotsAndDraftOnOnePage()
+    {
+        string me = Game.New();
+        Game.Run("press P");
+        Assert.Empty(REPOPopupPage.OpenPages);
+
+        Game.Run("level Manor", "level Shop", "press P");
+        Assert.Single(REPOPopupPage.OpenPages);
+        Assert.Equal("Free Upgrade UI", REPOPopupPage.OpenPages[0].title);
+        Assert.Equal(new[] { "Free Slots: 1" }.Concat(Plugin.RuntimeDrafts[me]), Game.Screen());
+        Assert.Equal(999f, StatsUI.instance.showStatsTimer);
+    }
+
+    [Fact]
+    public void Pick_SpendsASlotOnlyForTheDraft()
+    {
+        string me = Game.New();
+        Game.Weights("Rest");
+        UpgradeConfig.FreePerLevel.Value = 2;
+        Game.Run("level Lobby", "level Manor");
+        FreeUpgradeNet.SendSelectToHost(me, "Health");
+        Assert.Equal(2, Game.Slots(me));
+
+        Game.Run("click Rest");
+        Assert.Equal(1, UpgradeAPI.Levels[(me, "crouch")]);
+        Assert.Equal(new[] { "Free Slots: 1", "Rest" }, Game.Screen());
+
+        Game.Run("click Rest");
+        Assert.Equal(0, Game.Slots(me));
+        Assert.Equal(2, UpgradeAPI.Levels[(me, "crouch")]);
+        Assert.False(Plugin.RuntimeDrafts.ContainsKey(me));
+        Assert.Empty(REPOPopupPage.OpenPages);
+
+        FreeUpgradeNet.SendSelectToHost(me, "Rest");
+        Assert.Equal(2, UpgradeAPI.Levels[(me, "crouch")]);
+        Assert.Equal("shield", DraftKeyMap.ToAPIKey("Shield"));
+    }
+
+    [Fact]
+    public void Network_TakesPicksOnlyFromTheirOwnerAndSyncOnlyFromTheMaster()
+    {
+        Game.New("--multiplayer", "A", "B");
+        Game.Run("level Lobby", "level Manor");
+        string pickOfA = Plugin.RuntimeDrafts["A"][0], pickOfB = Plugin.RuntimeDrafts["B"][0];
+
+        Game.Run($"select B A {pickOfA}");
+        Assert.Equal(1, Game.Slots("A"));
+        Game.Run($"select B B {pickOfB}", $"click {pickOfA}");
+        Assert.Equal(0, Game.Slots("A"));
+        Assert.Equal(0, Game.Slots("B"));
+        Assert.Empty(REPOPopupPage.OpenPages);
+
+        var view = PunManager.instance.GetComponent<PhotonView>();
+        view.Receive(PhotonNetwork.PlayerList[1], "FUE_UpdateFreeSlots", "A", 5);
+        view.Receive(PhotonNetwork.PlayerList[1], "FUE_ReceiveDraft", "A", new[] { "Health" });
+        Assert.Equal(0, Game.Slots("A"));
+        Assert.False(Plugin.RuntimeDrafts.ContainsKey("A"));
+    }
+
+    [Fact]
+    public void Hotkey_ReopensUnlessNoneAndEscapeDropsTheTimer()
+    {
+        Game.New();
+        Game.Run("level Lobby", "level Manor");
+        MenuManager.instance.PageCloseAll();
+        Game.Run("press P");
+        Assert.Single(REPOPopupPage.OpenPages);
+
+        Game.Run("press Escape");
+        Assert.Equal(0f, StatsUI.instance.showStatsTimer);
+
+        MenuManager.instance.PageCloseAll();
+        UpgradeConfig.OpenUIKey.Value = KeyCode.None;
+        Game.Run("press P", "press None");
+        Assert.Empty(REPOPopupPage.OpenPages);
+    }
 }
