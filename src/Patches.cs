@@ -32,4 +32,23 @@ namespace FreeUpgradeEveryRound
             }
         }
     }
+
+    // Keeps the free slots and the grant ledger in the game's save.
+    [HarmonyPatch(typeof(StatsManager))]
+    public static class FreeUpgradeSavePatcher
+    {
+        [HarmonyPrefix]
+        [HarmonyPatch("SaveGame")]
+        static void BeforeSave()
+        {
+            FreeUpgradeEveryRound.SyncToStatsManager();
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch("LoadGame")]
+        static void AfterLoad()
+        {
+            FreeUpgradeEveryRound.SyncFromStatsManager();
+        }
+    }
 }

@@ -149,4 +149,21 @@ public class JobTests
         Game.Run("press P", "press None");
         Assert.Empty(REPOPopupPage.OpenPages);
     }
+
+    [Fact]
+    public void SaveAndLoad_KeepSlotsAndTheGrantLedger()
+    {
+        string save = Path.GetTempFileName();
+        string me = Game.New();
+        Game.Run("level Lobby", "level Manor", "save " + save);
+        Game.Run("click " + Plugin.RuntimeDrafts[me][0]);
+        Assert.Equal(0, Game.Slots(me));
+        Game.Run("load " + save);
+        Assert.Equal(1, Game.Slots(me));
+
+        Game.New();
+        Game.Run("load " + save, "level Lobby", "level Manor");
+        Assert.Equal(1, Game.Slots(me));
+        Assert.Equal(new[] { "Free Slots: 1" }.Concat(Plugin.RuntimeDrafts[me]), Game.Screen());
+    }
 }
