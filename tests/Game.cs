@@ -39,10 +39,7 @@ static class Game
         Plugin.FreeSlotsDict = new();
         Plugin.TotalGrantedFreeSlotsDict = new();
         Plugin.RuntimeDrafts.Clear();
-        foreach (var weight in UpgradeConfig.WeightDict)
-        {
-            weight.Value.Value = weight.Key == "Battery" || weight.Key == "Map" ? 0 : 100;
-        }
+        Weights(DraftGenerator.UpgradeKeys.Except(new[] { "Battery", "Map" }).ToArray());
         UpgradeConfig.DraftCount.Value = 4;
         UpgradeConfig.FreePerLevel.Value = 1;
         UpgradeConfig.OpenUIKey.Value = UnityEngine.KeyCode.P;
