@@ -334,9 +334,14 @@ namespace FreeUpgradeEveryRound
                 return;
             }
 
+            // The stats timer that Open set to 999 is dropped with the picker.
             if (newFreeSlots <= 0 && MenuManager.instance != null)
             {
                 MenuManager.instance.PageCloseAll();
+            }
+            if (newFreeSlots <= 0 && StatsUI.instance != null)
+            {
+                StatsUI.instance.showStatsTimer = 0f;
             }
         }
 
@@ -422,13 +427,15 @@ namespace FreeUpgradeEveryRound
                 return;
             }
 
-            // In singleplayer there is no RPC, so the value is written locally, and the menus close
-            // at 0 as FUE_UpdateFreeSlots closes them.
+            // In singleplayer there is no RPC, so the value is written locally, and at 0 the menus
+            // close and the stats timer drops as FUE_UpdateFreeSlots does.
             if (!SemiFunc.IsMultiplayer())
             {
                 FreeUpgradeEveryRound.FreeSlotsDict[steamID] = freeSlots;
                 if (freeSlots <= 0 && MenuManager.instance != null)
                     MenuManager.instance.PageCloseAll();
+                if (freeSlots <= 0 && StatsUI.instance != null)
+                    StatsUI.instance.showStatsTimer = 0f;
                 return;
             }
 

@@ -105,6 +105,7 @@ public class JobTests
         Assert.Equal(2, UpgradeAPI.Levels[(me, "crouch")]);
         Assert.False(Plugin.RuntimeDrafts.ContainsKey(me));
         Assert.Empty(REPOPopupPage.OpenPages);
+        Assert.Equal(0f, StatsUI.instance.showStatsTimer);
 
         FreeUpgradeNet.SendSelectToHost(me, "Rest");
         Assert.Equal(2, UpgradeAPI.Levels[(me, "crouch")]);
@@ -124,6 +125,7 @@ public class JobTests
         Assert.Equal(0, Game.Slots("A"));
         Assert.Equal(0, Game.Slots("B"));
         Assert.Empty(REPOPopupPage.OpenPages);
+        Assert.Equal(0f, StatsUI.instance.showStatsTimer);
 
         var view = PunManager.instance.GetComponent<PhotonView>();
         view.Receive(PhotonNetwork.PlayerList[1], "FUE_UpdateFreeSlots", "A", 5);
