@@ -298,8 +298,7 @@ namespace FreeUpgradeEveryRound
             FreeUpgradeEveryRound.RuntimeDrafts[steamID] = draft;
 
             if (PlayerController.instance == null) return;
-            string ps = PlayerController.instance.playerSteamID;
-            if (ps != steamID) return;
+            if (PlayerController.instance.playerSteamID != steamID) return;
 
             // A draft that arrives when the local count is already zero closes the menus and does
             // not open the picker.
